@@ -81,10 +81,10 @@ internal static class UpdateTransaction
 
     private static string Join(string root, string rel)
     {
-        string full = Path.GetFullPath(Path.Combine(root, Rel(rel).Replace('/', '\\')));
+        string full = Path.GetFullPath(Path.Combine(root, Rel(rel).Replace('/', Path.DirectorySeparatorChar)));
         // The separator is appended before the prefix test, so a sibling folder such as "Root2"
         // cannot pass as inside "Root".
-        Require(full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase), "Path escaped root");
+        Require(full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "Path escaped root");
         NoLinks(full);
         return full;
     }
@@ -488,7 +488,7 @@ internal static class UpdateTransaction
             existingJournal = Json.Deserialize<Dictionary<string, string>>(File.ReadAllText(active, Utf8))["journal"];
             // The journal named in active.json must lie under .domino-update in this root, and
             // must record this same root.
-            Require(existingJournal.StartsWith(Installed(".domino-update").TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase), "Unsafe active journal");
+            Require(existingJournal.StartsWith(Installed(".domino-update").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "Unsafe active journal");
             NoLinks(existingJournal);
             existing = Json.Deserialize<Journal>(File.ReadAllText(existingJournal, Utf8));
             Require(existing.root == Root, "Active journal belongs to another installation");
@@ -568,7 +568,7 @@ internal static class UpdateTransaction
             if (File.Exists(active))
             {
                 string journal = Json.Deserialize<Dictionary<string, string>>(File.ReadAllText(active, Utf8))["journal"];
-                string updateRoot = Installed(".domino-update/0.7.3.1").TrimEnd('\\') + "\\";
+                string updateRoot = Installed(".domino-update/0.7.3.1").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (Path.GetFullPath(journal).StartsWith(updateRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     NoLinks(journal);
@@ -596,19 +596,19 @@ internal static class UpdateTransaction
             // Options are read in pairs after the command in args[0]. A trailing unpaired argument
             // is ignored, and a repeated option throws.
             for (int i = 1; i + 1 < args.Length; i += 2) options.Add(args[i], args[i + 1]);
-            Root = Path.GetFullPath(options["--root"]).TrimEnd('\\');
+            Root = Path.GetFullPath(options["--root"]).TrimEnd(Path.DirectorySeparatorChar);
             NoLinks(Root);
             // A length of 3 or less rejects a bare drive root such as "C:\".
             Require(Root.Length > 3 && Directory.Exists(Root), "Invalid installation root");
             RootValidated = true;
-            Assets = Path.GetFullPath(options["--assets"]).TrimEnd('\\');
+            Assets = Path.GetFullPath(options["--assets"]).TrimEnd(Path.DirectorySeparatorChar);
             NoLinks(Assets);
             SelectPlan(args.Length > 0 && args[0] == "--rollback");
             if (args.Length > 0 && args[0] == "--rollback")
             {
                 EnsureClosed(); LoadPlan();
                 JournalPath = Json.Deserialize<Dictionary<string, string>>(File.ReadAllText(Installed(".domino-update/active.json"), Utf8))["journal"];
-                Require(JournalPath.StartsWith(Installed(".domino-update/0.7.3.1").TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase), "Unsafe rollback journal");
+                Require(JournalPath.StartsWith(Installed(".domino-update/0.7.3.1").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "Unsafe rollback journal");
                 NoLinks(JournalPath);
                 Current = Json.Deserialize<Journal>(File.ReadAllText(JournalPath, Utf8));
                 Require(Current.root == Root && Current.plan_sha256 == ExpectedPlanSha, "Journal belongs to another installation/update");
