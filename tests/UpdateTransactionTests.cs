@@ -209,9 +209,8 @@ public sealed class UpdateTransactionTests : IDisposable
 
     private string ManifestFile(string text)
     {
-        string path = Path.Combine(temp, Guid.NewGuid().ToString("N"));
-        File.WriteAllText(path, text);
-        return path;
+        Put(temp, "manifest.tsv", text);
+        return Path.Combine(temp, "manifest.tsv");
     }
 
     private static string Put(string folder, string rel, string text)
