@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
 
 /// <summary>
 /// One file change in an upgrade plan, pairing the checksum the file must have before the change
