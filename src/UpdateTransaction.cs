@@ -292,7 +292,7 @@ internal static class UpdateTransaction
     private static void Rollback()
     {
         List<Held> copies = new List<Held>();
-        Dictionary<Held, string> protectedOriginals = new Dictionary<Held, string>();
+        Dictionary<Held, string> checkedStates = new Dictionary<Held, string>();
         List<string> preserved = new List<string>();
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (Held held in Current.files)
@@ -327,7 +327,7 @@ internal static class UpdateTransaction
             // restored.
             Require(actual == held.expected_after_sha256, "External/unowned destination change blocks rollback: " + held.path);
             copies.Add(held);
-            protectedOriginals.Add(held, actual);
+            checkedStates.Add(held, actual);
         }
         // Restores run in reverse snapshot order, and only after every entry passed the checks
         // above. A bad entry therefore aborts the rollback before any file is touched.
@@ -335,12 +335,12 @@ internal static class UpdateTransaction
         {
             string path = Installed(held.path);
             if (held.existed)
-                AtomicCopy(Join(Path.GetDirectoryName(JournalPath), held.backup), path, held.sha256, protectedOriginals[held], true);
+                AtomicCopy(Join(Path.GetDirectoryName(JournalPath), held.backup), path, held.sha256, checkedStates[held], true);
             else
             {
                 // An absent original is restored by deleting the file, but only if it still holds
                 // the state recorded during the check pass.
-                Require(DestinationSha(held.path) == protectedOriginals[held], "Destination changed after rollback preflight: " + held.path);
+                Require(DestinationSha(held.path) == checkedStates[held], "Destination changed after rollback preflight: " + held.path);
                 File.Delete(path);
             }
         }
@@ -572,9 +572,9 @@ internal static class UpdateTransaction
                 if (Path.GetFullPath(journal).StartsWith(updateRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     NoLinks(journal);
-                    Journal active2 = Json.Deserialize<Journal>(File.ReadAllText(journal, Utf8));
-                    Require(active2.root == Root, "Journal belongs to another installation");
-                    SourceId = PlanHashes.FirstOrDefault(entry => entry.Value == active2.plan_sha256).Key;
+                    Journal activeJournal = Json.Deserialize<Journal>(File.ReadAllText(journal, Utf8));
+                    Require(activeJournal.root == Root, "Journal belongs to another installation");
+                    SourceId = PlanHashes.FirstOrDefault(entry => entry.Value == activeJournal.plan_sha256).Key;
                 }
                 else Require(!rollback, "Unsafe rollback journal");
             }
