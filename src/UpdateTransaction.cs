@@ -538,8 +538,7 @@ internal static class UpdateTransaction
             foreach (Operation op in Plan.operations.Where(o => o.path != "BUILD-ID.txt")) ApplyOperation(op);
             Current.state = "verifying"; SaveJournal();
             VerifyTree(Manifest(Join(Assets, "next-manifest.tsv")));
-            Operation label = Plan.operations.Single(o => o.path == "BUILD-ID.txt");
-            ApplyOperation(label);
+            ApplyOperation(Plan.operations.Single(o => o.path == "BUILD-ID.txt"));
             Current.state = "complete"; SaveJournal();
         }
         catch (Exception ex)
