@@ -30,7 +30,7 @@ internal static class UpdateTransaction
     private static readonly string[] Protected = new string[]
     {
         "GAMMA/ModOrganizer.ini","Anomaly/appdata/user.ltx",
-        "GAMMA/mods/Complete - Community Expansion Compatibility/gamedata/configs/axr_options.ltx",
+        Mcm,
         "GAMMA/portable.txt",".gammapack-configured","launcher-check.txt","launcher-error.txt"
     };
     private static Dictionary<string, string> AdmittedBefore;
